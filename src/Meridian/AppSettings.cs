@@ -5,8 +5,9 @@ using System.Text.Json;
 namespace Meridian;
 
 /// <summary>
-/// Local settings store for the simulator install paths. On first launch,
-/// paths are copied once from the legacy NATViewer settings file if present.
+/// Local settings store for the simulator install paths and the display settings, with the
+/// cache of the last good tracks beside it. On first launch, paths are copied once from the
+/// legacy NATViewer settings file if present.
 /// </summary>
 public sealed class AppSettings
 {
@@ -15,10 +16,17 @@ public sealed class AppSettings
     public string XPlane11Root { get; set; } = "";
     public string XPlane12Root { get; set; } = "";
     public string P3dRoot { get; set; } = "";
+    public string TimeZone { get; set; } = "America/Chicago";
+    public int PollMs { get; set; } = 60000;
+    public string CoordFormat { get; set; } = "nat";
+    public string MapView { get; set; } = "world";
+    public string MapTheme { get; set; } = "dark";
 
     private static string PathFile =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                      "Meridian", "sim-paths.json");
+
+    private static string CacheFile => Path.Combine(Path.GetDirectoryName(PathFile)!, "tracks-cache.json");
 
     /// <summary>Best-effort load — empty strings for any missing fields. If the
     /// new file isn't present yet, sniffs the legacy NATViewer settings file
@@ -67,6 +75,38 @@ public sealed class AppSettings
             File.WriteAllText(PathFile, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch { /* best effort */ }
+    }
+
+    /// <summary>
+    /// The tracks NatService last wrote, eastbound first. A missing or unreadable cache reads as two
+    /// empty lists, so a first launch simply waits for the live fetch.
+    /// </summary>
+    public static (List<NatTrack> East, List<NatTrack> West) ReadCache()
+    {
+        try
+        {
+            var cache = JsonSerializer.Deserialize<TrackCache>(File.ReadAllText(CacheFile));
+            if (cache is not null) return (cache.East, cache.West);
+        }
+        catch { /* no usable cache */ }
+        return (new List<NatTrack>(), new List<NatTrack>());
+    }
+
+    public static void WriteCache(IEnumerable<NatTrack> east, IEnumerable<NatTrack> west)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(CacheFile)!);
+            File.WriteAllText(CacheFile, JsonSerializer.Serialize(new TrackCache { East = east.ToList(), West = west.ToList() }));
+        }
+        catch { /* best effort, like Save */ }
+    }
+
+    /// <summary>The cache file's shape: one list per direction.</summary>
+    private sealed class TrackCache
+    {
+        public List<NatTrack> East { get; set; } = new();
+        public List<NatTrack> West { get; set; } = new();
     }
 
     /// <summary>

@@ -149,7 +149,7 @@ public static class AutoUpdate
         var tmp = Path.Combine(Path.GetTempPath(), "meridian-update-" + info.Version);
         var zipPath = Path.Combine(tmp, "pkg.zip");
         var extract = Path.Combine(tmp, "extract");
-        var progress = new UpdateDialog(info.Version, working: true);
+        var progress = new UpdateDialog(info.Version, progressMode: true);
         progress.Show();
         progress.Activate();
 
