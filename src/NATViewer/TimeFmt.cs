@@ -10,7 +10,10 @@ public static class TimeFmt
 {
     private static readonly CultureInfo En = CultureInfo.GetCultureInfo("en-US");
 
-    /// <summary>IANA ids, west to east across the tracks' side of the world.</summary>
+    /// <summary>
+    /// IANA ids, west to east. Only zones whose Windows and ICU names both give the right initials
+    /// are listed: Windows names London's standard time "GMT Standard Time".
+    /// </summary>
     public static readonly (string id, string city)[] Zones =
     {
         ("America/Los_Angeles", "Los Angeles"),
@@ -19,8 +22,6 @@ public static class TimeFmt
         ("America/New_York", "New York"),
         ("America/Halifax", "Halifax"),
         ("America/St_Johns", "St. John's"),
-        ("Atlantic/Reykjavik", "Reykjavik"),
-        ("Europe/London", "London"),
         ("UTC", "UTC"),
     };
 

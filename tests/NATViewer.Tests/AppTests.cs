@@ -10,7 +10,7 @@ public class AppTests
         using var home = new TempHome();
         var s = AppSettings.Load();
         Assert.Equal("America/Chicago", s.TimeZone);
-        s.TimeZone = "Europe/London";
+        s.TimeZone = "America/Halifax";
         s.PollMs = 300000;
         s.CoordFormat = "icao";
         s.MapView = "nat";
@@ -20,7 +20,7 @@ public class AppTests
 
         var back = AppSettings.Load();
 
-        Assert.Equal(("Europe/London", 300000, "icao", "nat", "light", "/sims/xp12"),
+        Assert.Equal(("America/Halifax", 300000, "icao", "nat", "light", "/sims/xp12"),
                      (back.TimeZone, back.PollMs, back.CoordFormat, back.MapView, back.MapTheme, back.XPlane12Root));
     }
 

@@ -70,7 +70,7 @@ public class TrackTests
     public void Cache_that_is_missing_or_unreadable_reads_as_empty()
     {
         using var home = new TempHome();
-        Assert.Equal(0, AppSettings.ReadCache().East.Count);
+        Assert.Empty(AppSettings.ReadCache().East);
         Directory.CreateDirectory(Path.Combine(home.LocalAppData, "Meridian"));
         File.WriteAllText(Path.Combine(home.LocalAppData, "Meridian", "tracks-cache.json"), "{not json");
         var (east, west) = AppSettings.ReadCache();
