@@ -26,6 +26,8 @@ public static class SimPlugins
     public static List<PluginRow> Snapshot()
     {
         var settings = AppSettings.Load();
+        // One pass over the process list serves every row; the hub asks several times a second.
+        var running = Process.GetProcesses().Select(p => p.ProcessName).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var rows = new List<PluginRow>();
         foreach (var sim in Sims)
         {
@@ -36,7 +38,7 @@ public static class SimPlugins
             {
                 Id = sim.Id,
                 Name = sim.Name,
-                Running = sim.Processes.Any(ProcessExists),
+                Running = sim.Processes.Any(running.Contains),
                 Installed = Directory.Exists(Path.Combine(folder, sim.Target)),
             });
         }
@@ -99,11 +101,5 @@ public static class SimPlugins
             case "xp12": s.XPlane12Root = path; break;
             case "p3d": s.P3dRoot = path; break;
         }
-    }
-
-    private static bool ProcessExists(string name)
-    {
-        try { return Process.GetProcessesByName(name).Length > 0; }
-        catch { return false; }
     }
 }
