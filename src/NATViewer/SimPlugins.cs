@@ -12,15 +12,22 @@ public static class SimPlugins
     /// <summary>
     /// Target is where the add-on's folder stands under the simulator's saved folder: an MSFS package
     /// in Community, an X-Plane plugin under the root, a Meridian folder under the Prepar3D root.
+    /// Folder reads and writes the AppSettings field that keeps that saved folder.
     /// </summary>
-    private static readonly (string Id, string Name, string[] Processes, string Payload, string Target)[] Sims =
+    private static readonly (string Id, string Name, string[] Processes, string Payload, string Target,
+        Func<AppSettings, string> Folder, Action<AppSettings, string> SetFolder)[] Sims =
     {
-        ("msfs2020", "MSFS 2020", ["FlightSimulator"], "msfs", "meridian-ownship"),
-        ("msfs2024", "MSFS 2024", ["FlightSimulator2024"], "msfs", "meridian-ownship"),
+        ("msfs2020", "MSFS 2020", ["FlightSimulator"], "msfs", "meridian-ownship",
+            s => s.Msfs2020Community, (s, p) => s.Msfs2020Community = p),
+        ("msfs2024", "MSFS 2024", ["FlightSimulator2024"], "msfs", "meridian-ownship",
+            s => s.Msfs2024Community, (s, p) => s.Msfs2024Community = p),
         // X-Plane 11 and 12 can both run as "X-Plane", the name XPlaneHost also looks for.
-        ("xp11", "X-Plane 11", ["X-Plane", "X-Plane 11"], "xplane", Path.Combine("Resources", "plugins", "Meridian")),
-        ("xp12", "X-Plane 12", ["X-Plane", "X-Plane 12"], "xplane", Path.Combine("Resources", "plugins", "Meridian")),
-        ("p3d", "Prepar3D", ["Prepar3D"], "p3d", "Meridian"),
+        ("xp11", "X-Plane 11", ["X-Plane", "X-Plane 11"], "xplane", Path.Combine("Resources", "plugins", "Meridian"),
+            s => s.XPlane11Root, (s, p) => s.XPlane11Root = p),
+        ("xp12", "X-Plane 12", ["X-Plane", "X-Plane 12"], "xplane", Path.Combine("Resources", "plugins", "Meridian"),
+            s => s.XPlane12Root, (s, p) => s.XPlane12Root = p),
+        ("p3d", "Prepar3D", ["Prepar3D"], "p3d", "Meridian",
+            s => s.P3dRoot, (s, p) => s.P3dRoot = p),
     };
 
     public static List<PluginRow> Snapshot()
@@ -31,7 +38,7 @@ public static class SimPlugins
         var rows = new List<PluginRow>();
         foreach (var sim in Sims)
         {
-            var folder = Folder(settings, sim.Id);
+            var folder = sim.Folder(settings);
             // A simulator with no saved folder has nowhere to check, so it gets no row.
             if (string.IsNullOrWhiteSpace(folder)) continue;
             rows.Add(new PluginRow
@@ -54,7 +61,7 @@ public static class SimPlugins
         var sim = Sims.FirstOrDefault(s => s.Id == id);
         if (sim.Id is null) return $"Meridian has no add-on for \"{id}\".";
         var settings = AppSettings.Load();
-        var folder = string.IsNullOrWhiteSpace(path) ? Folder(settings, id) : path;
+        var folder = string.IsNullOrWhiteSpace(path) ? sim.Folder(settings) : path;
         if (string.IsNullOrWhiteSpace(folder)) return $"Choose the {sim.Name} folder first; nothing was installed.";
         if (!Directory.Exists(folder)) return $"The {sim.Name} folder {folder} does not exist; nothing was installed.";
         try
@@ -75,31 +82,9 @@ public static class SimPlugins
         }
         if (!string.IsNullOrWhiteSpace(path))
         {
-            SetFolder(settings, id, path);
+            sim.SetFolder(settings, path);
             settings.Save();
         }
         return $"The Meridian add-on is installed in {sim.Name}. Restart the simulator to load it.";
-    }
-
-    private static string Folder(AppSettings s, string id) => id switch
-    {
-        "msfs2020" => s.Msfs2020Community,
-        "msfs2024" => s.Msfs2024Community,
-        "xp11" => s.XPlane11Root,
-        "xp12" => s.XPlane12Root,
-        "p3d" => s.P3dRoot,
-        _ => "",
-    };
-
-    private static void SetFolder(AppSettings s, string id, string path)
-    {
-        switch (id)
-        {
-            case "msfs2020": s.Msfs2020Community = path; break;
-            case "msfs2024": s.Msfs2024Community = path; break;
-            case "xp11": s.XPlane11Root = path; break;
-            case "xp12": s.XPlane12Root = path; break;
-            case "p3d": s.P3dRoot = path; break;
-        }
     }
 }

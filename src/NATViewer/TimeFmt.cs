@@ -44,7 +44,7 @@ public static class TimeFmt
     public static string Abbrev(string id, DateTimeOffset at)
     {
         var tz = Tz(id);
-        if (tz.Id == TimeZoneInfo.Utc.Id || id == "UTC") return "UTC";
+        if (tz.Id == TimeZoneInfo.Utc.Id) return "UTC";
         var name = tz.IsDaylightSavingTime(at) ? tz.DaylightName : tz.StandardName;
         return string.Concat(name.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => char.ToUpperInvariant(w[0])));
     }
