@@ -4,7 +4,7 @@ using System.IO;
 namespace NATViewer;
 
 /// <summary>
-/// The Meridian add-on for each simulator whose folder AppSettings keeps: whether it is in place,
+/// The Meridian add-on for each simulator whose folder AppSettings keeps or that is running: whether it is in place,
 /// and installing it from the copy shipped in the app's Plugins folder.
 /// </summary>
 public static class SimPlugins
@@ -39,14 +39,16 @@ public static class SimPlugins
         foreach (var sim in Sims)
         {
             var folder = sim.Folder(settings);
-            // A simulator with no saved folder has nowhere to check, so it gets no row.
-            if (string.IsNullOrWhiteSpace(folder)) continue;
+            var isRunning = sim.Processes.Any(running.Contains);
+            // A simulator with no saved folder gets a row only while it runs, so the add-on can be
+            // offered and its folder chosen; with nowhere to check, its add-on counts as missing.
+            if (string.IsNullOrWhiteSpace(folder) && !isRunning) continue;
             rows.Add(new PluginRow
             {
                 Id = sim.Id,
                 Name = sim.Name,
-                Running = sim.Processes.Any(running.Contains),
-                Installed = Directory.Exists(Path.Combine(folder, sim.Target)),
+                Running = isRunning,
+                Installed = !string.IsNullOrWhiteSpace(folder) && Directory.Exists(Path.Combine(folder, sim.Target)),
             });
         }
         return rows;
