@@ -478,10 +478,12 @@ public static class AutoUpdate
         var prefix = dir + Path.DirectorySeparatorChar;
 
         TryKillPid(pid);
+        // Each listed Process holds an OS handle, so each is disposed once looked at.
         foreach (var p in Process.GetProcessesByName("Meridian"))
-            if (p.Id != self) TryKillPid(p.Id);
+            using (p) if (p.Id != self) TryKillPid(p.Id);
         foreach (var name in new[] { "node", "msedgewebview2" })
             foreach (var p in Process.GetProcessesByName(name))
+            using (p)
             {
                 if (p.Id == self) continue;
                 // Only ours — check the path.

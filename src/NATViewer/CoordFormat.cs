@@ -42,6 +42,13 @@ public static class CoordFormat
     {
         var absLat = Math.Abs(lat);
         var absLon = Math.Abs(lon);
+        // The whole-minute forms round the coordinate to the minute before the split, so 59.6
+        // minutes carries into the degrees and 49.9933 gives "50", not "4960".
+        if (id is not ("slashdm" or "fms" or "avionics" or "garmin" or "decimal"))
+        {
+            absLat = Math.Round(absLat * 60) / 60;
+            absLon = Math.Round(absLon * 60) / 60;
+        }
         // Degrees and minutes are split from the absolute value. For example, 55.5 gives 55
         // degrees and 30.0 minutes.
         int latDeg = (int)Math.Floor(absLat);
@@ -51,8 +58,6 @@ public static class CoordFormat
         string ns = lat >= 0 ? "N" : "S";
         string ew = lon >= 0 ? "E" : "W";
 
-        // Minutes round separately from degrees, so 59.6 minutes yields "60" without carrying into
-        // the degrees. For example, 49.9933 becomes "4960" in the compact forms.
         int latMinR = (int)Math.Round(latMin);
         int lonMinR = (int)Math.Round(lonMin);
 

@@ -125,7 +125,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public string Error
     {
         get => _error;
-        private set { _error = value; OnPropertyChanged(nameof(Error)); OnPropertyChanged(nameof(HasError)); }
+        private set { _error = value; OnPropertyChanged(nameof(Error)); OnPropertyChanged(nameof(HasError)); OnPropertyChanged(nameof(IsEmpty)); }
     }
 
     public bool HasError => !string.IsNullOrEmpty(Error);

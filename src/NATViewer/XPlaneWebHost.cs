@@ -84,10 +84,10 @@ public sealed class XPlaneWebHost : IDisposable
             if (_ids.Count == 0) { _up = false; Publish(); return; }
 
             await PullValuesAsync();
-            // A partial read still counts as up, because PullValuesAsync swallows each dataref's
-            // own failure.
+            // A partial read still counts as up. PullValuesAsync swallows each dataref's own
+            // failure and stamps _lastOk only on a value read, so once the sim stops answering
+            // ApiUp drops after four seconds and the last position is not shown as live.
             _up = true;
-            _lastOk = DateTime.UtcNow;
         }
         catch
         {
@@ -141,6 +141,7 @@ public sealed class XPlaneWebHost : IDisposable
                     val = wrapped;
 
                 Apply(kv.Key, val);
+                _lastOk = DateTime.UtcNow;
             }
             catch { /* one dataref being slow does not cost us the others */ }
         }
