@@ -61,9 +61,8 @@ public partial class App : Application
             }
         });
 
-        var mw2 = new MainWindow();
-        MainWindow = mw2;
-        mw2.Show();
+        MainWindow = new MainWindow();
+        MainWindow.Show();
     }
 
     protected override void OnExit(ExitEventArgs e)

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -221,8 +220,7 @@ public static class AutoUpdate
         if (!res.IsSuccessStatusCode) return null;
         var text = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
         if (string.IsNullOrWhiteSpace(text)) return null;
-        var trimmed = text.TrimStart();
-        if (trimmed.StartsWith('<')) return null;
+        if (text.TrimStart().StartsWith('<')) return null;
         var m = JsonSerializer.Deserialize<Manifest>(text);
         if (m == null || string.IsNullOrWhiteSpace(m.Version) || string.IsNullOrWhiteSpace(m.Url))
             return null;

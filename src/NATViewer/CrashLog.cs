@@ -40,7 +40,7 @@ public static class CrashLog
             var sb = new StringBuilder();
             sb.Append(DateTime.Now.ToString("o"));
             sb.Append(" [");
-            sb.Append("0.12.169-beta");
+            sb.Append(AppVersion.Marketing);
             sb.Append("] ");
             sb.Append(source);
             sb.Append(": ");

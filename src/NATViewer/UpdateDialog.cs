@@ -116,7 +116,7 @@ internal sealed class UpdateDialog : Window
 
     private static Button MkButton(string label, bool accent)
     {
-        var b = new Button
+        return new Button
         {
             Content = label,
             MinWidth = 96,
@@ -130,6 +130,5 @@ internal sealed class UpdateDialog : Window
             BorderThickness = new Thickness(1),
             Padding = new Thickness(14, 0, 14, 0),
         };
-        return b;
     }
 }
